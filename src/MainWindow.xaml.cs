@@ -194,7 +194,7 @@ namespace BulkBackup
 	        OneDB cur = MakeDbInfo();
 	        if (cur == null)
 		        return;
-	        if (cur.DatabaseList.Count == 0) // no databases checked
+	        if (cur.Databases.Length == 0) // no databases checked
 	        {
 	            MessageBox.Show("At least one item must be checked in the database list",
 	            	"Add Database", MessageBoxButton.OK, MessageBoxImage.Exclamation);
