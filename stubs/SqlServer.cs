@@ -62,8 +62,7 @@ namespace Stubs
 					new Thread(() => Serve(client)) { IsBackground = true }.Start();
 				}
 			}
-			catch (SocketException) { }
-			catch (ObjectDisposedException) { }
+			catch (Exception) { }	// stopped by Dispose
 		}
 
 		void Serve(TcpClient client)
@@ -76,8 +75,7 @@ namespace Stubs
 				while ((request = ReadMessage(stream, out type)) != null)
 					SendMessage(stream, Answer(type, request));
 			}
-			catch (IOException) { }
-			catch (ObjectDisposedException) { }
+			catch (Exception) { }	// the client, or Dispose, closed it
 			finally
 			{
 				client.Close();
