@@ -237,8 +237,8 @@ namespace Stubs
 				if ((m = Regex.Match(sql, @"^use (\w+)$", ic)).Success)
 				{
 					string db = m.Groups[1].Value;
-					if (!db.Equals("master", StringComparison.OrdinalIgnoreCase) && !File.Exists(DataFile(db, false)))
-						throw new SqlFailure(911, "Database '" + db + "' does not exist. Make sure that the name is entered correctly.");
+					if (!db.Equals("master", StringComparison.OrdinalIgnoreCase))
+						RequireDatabase(db);
 					Done(w, done, 0, 0);
 				}
 				else if (Regex.IsMatch(sql, @"^sp_helpdb$", ic))
@@ -299,8 +299,7 @@ namespace Stubs
 		/// </summary>
 		void Backup(string db, string device, bool log)
 		{
-			if (!File.Exists(DataFile(db, false)))
-				throw new SqlFailure(911, "Database '" + db + "' does not exist. Make sure that the name is entered correctly.");
+			RequireDatabase(db);
 			string file;
 			lock (devices)
 				if (!devices.TryGetValue(device, out file))
@@ -315,6 +314,12 @@ namespace Stubs
 			{
 				throw new SqlFailure(3201, "Cannot open backup device '" + device + "'. " + e.Message);
 			}
+		}
+
+		void RequireDatabase(string db)
+		{
+			if (!File.Exists(DataFile(db, false)))
+				throw new SqlFailure(911, "Database '" + db + "' does not exist. Make sure that the name is entered correctly.");
 		}
 
 		string DataFile(string db, bool log)

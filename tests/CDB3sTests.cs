@@ -2,6 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.Data.SqlClient;
 using System.IO;
+using System.Linq;
 using BulkBackup;
 using Stubs;
 using Xunit;
@@ -46,8 +47,7 @@ namespace BulkBackup.Tests
 			ObservableCollection<OneDatabase> list = new ObservableCollection<OneDatabase>();
 			Assert.True(db.Connect(Server("p@ss")));
 			Assert.True(db.LoadDbList(ref list));
-			Assert.Equal(new[] { "Sales", "Stock" }, new[] { list[0].Name, list[1].Name });
-			Assert.Equal(2, list.Count);
+			Assert.Equal(new[] { "Sales", "Stock" }, list.Select(odb => odb.Name));
 			Assert.All(list, odb => Assert.False(odb.ToBackup || odb.WithLog));
 		}
 
