@@ -110,10 +110,20 @@ namespace BulkBackup
 		/// <summary>
 		///	Password
 		/// </summary>
+		[XmlIgnore]
 		public string Password
 		{
 		    get;
 		    set;
+		}
+		/// <summary>
+		///	Password as the project file keeps it, encrypted for the current Windows user
+		/// </summary>
+		[XmlElement("Password")]
+		public string StoredPassword
+		{
+		    get { return(BBSettings.Protect(Password)); }
+		    set { Password = BBSettings.Unprotect(value); }
 		}
 		/// <summary>
 		///	Not used. ToBackup in OneDatabase is used
@@ -202,16 +212,19 @@ namespace BulkBackup
 		{
 			if (!File.Exists(sFileName)) // no file at all
 				return(false);
+			StreamReader sr = null;
 			try
 			{
 				if (xmlgen == null)
 					xmlgen = new XmlSerializer(typeof(PrData));
-				StreamReader sr = new StreamReader(sFileName);
+				sr = new StreamReader(sFileName);
 				data = (PrData)xmlgen.Deserialize(sr);
 				sr.Close();
 			}
 			catch (Exception E)
 			{
+				if (sr != null)
+					sr.Close();
 				MessageBox.Show(E.ToString(), E.Message);
 				return(false);
 			}

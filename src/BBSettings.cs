@@ -1,4 +1,7 @@
+using System;
 using System.Configuration;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace BulkBackup
 {
@@ -36,14 +39,14 @@ namespace BulkBackup
 			set { this["sUser"] = value; }
 		}
 		/// <summary>
-		///	Password
+		///	Password, kept encrypted for the current Windows user
 		/// </summary>
 		[UserScopedSetting()]
         [DefaultSettingValue("")]
 		public string sPassword
 		{
-			get { return((string)this["sPassword"]); }
-			set { this["sPassword"] = value; }
+			get { return(Unprotect((string)this["sPassword"])); }
+			set { this["sPassword"] = Protect(value); }
 		}
 		[UserScopedSetting()]
         [DefaultSettingValue("false")]
@@ -101,6 +104,28 @@ namespace BulkBackup
 		{
 			get { return((double)this["mwHeight"]); }
 			set { this["mwHeight"] = value; }
+		}
+
+		/// <summary>
+		///	Encrypt a password for the current Windows user, to be stored
+		/// </summary>
+		public static string Protect(string plain)
+		{
+			return(Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(plain), null, DataProtectionScope.CurrentUser)));
+		}
+		/// <summary>
+		///	Decrypt a stored password; one stored before encryption is taken as it is
+		/// </summary>
+		public static string Unprotect(string stored)
+		{
+			try
+			{
+				return(Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(stored), null, DataProtectionScope.CurrentUser)));
+			}
+			catch (Exception e) when (e is FormatException || e is CryptographicException)
+			{
+				return(stored);
+			}
 		}
     }
 }

@@ -55,7 +55,7 @@ namespace BulkBackup
                 if (owr && File.Exists(file))
                 {
                     try { File.Delete(file); }
-                    catch (IOException e) { lastEx = e; return false; }
+                    catch (Exception e) { lastEx = e; return false; }
                 }
 
                 // A device of the same name is dropped first so the following sp_addumpdevice does
@@ -126,7 +126,7 @@ namespace BulkBackup
             } 
             else
             {
-                security = string.Format("user id={0};password={1};", one.User, one.Password);
+                security = new SqlConnectionStringBuilder { UserID = one.User, Password = one.Password }.ConnectionString + ";";
             }
 
             conn.ConnectionString = string.Format("server={0};{1}", one.ServerName, security);

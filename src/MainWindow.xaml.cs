@@ -297,7 +297,7 @@ namespace BulkBackup
 	        if (cur >= 0 && cur < proj.data.dblist.Count)
 	        {
 		        OneDB odb = proj.data.dblist[cur];
-		        OneDbList.ItemsSource = dbs = odb.DatabaseList;
+		        OneDbList.ItemsSource = dbs = new ObservableCollection<OneDatabase>(odb.DatabaseList);
 		        txtServer.Text = odb.Server;
 		        txtUser.Text = odb.User;
 	            bTrusted.IsChecked = odb.IsTrusted;

@@ -36,6 +36,7 @@ namespace BulkBackup.Tests
 			XmlSerializer xmlgen = new XmlSerializer(typeof(BBProject.PrData));
 			StringWriter sw = new StringWriter();
 			xmlgen.Serialize(sw, data);
+			Assert.DoesNotContain("secret", sw.ToString());
 			BBProject.PrData back = (BBProject.PrData)xmlgen.Deserialize(new StringReader(sw.ToString()));
 
 			Assert.Equal(new[] { "db1\\SQLEXPRESS", "db2" }, new[] { back.dblist[0].ServerName, back.dblist[1].ServerName });
@@ -49,6 +50,15 @@ namespace BulkBackup.Tests
 			Assert.Equal("/backups", back.OutputFolder);
 			Assert.Equal("dmp", back.DefaultExt);
 			Assert.False(back.IsOverwrite);
+		}
+
+		[Fact]
+		public void SettingsKeepThePasswordEncrypted()
+		{
+			BBSettings sett = new BBSettings();
+			sett.sPassword = "secret";
+			Assert.DoesNotContain("secret", (string)sett["sPassword"]);
+			Assert.Equal("secret", sett.sPassword);
 		}
 	}
 }
