@@ -50,7 +50,7 @@ namespace BulkBackup
 	    /// <summary>
 	    ///	Database to be backed up instance
 	    /// </summary>
-	    private CDB3s db = new CDB3s();
+	    private ServerConnection db = new ServerConnection();
 	    /// <summary>
 	    ///	Databases on the current server collection - bound to the checked list
 	    /// </summary>

@@ -1,5 +1,5 @@
 // Stand-in for Microsoft SQL Server, used by the tests only. It speaks the part of TDS 7.4 (no
-// encryption) that Mono's System.Data.SqlClient uses for CDB3s: login, sp_helpdb, use, the dump
+// encryption) that Mono's System.Data.SqlClient uses for ServerConnection: login, sp_helpdb, use, the dump
 // device procedures and BACKUP. Each NAME.mdf in the data folder is database NAME, NAME_log.ldf
 // its log; a backup appends that file to the device's file.
 using System;
@@ -225,7 +225,7 @@ namespace Stubs
 		}
 
 		/// <summary>
-		///	Carries out one of the statements that CDB3s sends
+		///	Carries out one of the statements that ServerConnection sends
 		/// </summary>
 		void Execute(BinaryWriter w, string sql, Dictionary<string, string> args, byte done)
 		{

@@ -7,7 +7,7 @@ using System.IO;
 
 namespace BulkBackup
 {
-    public class CDB3s
+    public class ServerConnection
     {
         SqlConnection conn;
         public Exception  lastEx;

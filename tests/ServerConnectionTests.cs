@@ -10,17 +10,17 @@ using Xunit;
 namespace BulkBackup.Tests
 {
 	/// <summary>
-	///	Connect and Run through CDB3s, as MainWindow calls it, against the SQL Server stand-in
+	///	Connect and Run through ServerConnection, as MainWindow calls it, against the SQL Server stand-in
 	/// </summary>
-	public class CDB3sTests : IDisposable
+	public class ServerConnectionTests : IDisposable
 	{
 		readonly string data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
 		readonly string output = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
 		readonly byte[] mdf = { 1, 2, 3 }, ldf = { 4, 5 };
 		readonly SqlServer server;
-		readonly CDB3s db = new CDB3s();
+		readonly ServerConnection db = new ServerConnection();
 
-		public CDB3sTests()
+		public ServerConnectionTests()
 		{
 			File.WriteAllBytes(Path.Combine(data, "Sales.mdf"), mdf);
 			File.WriteAllBytes(Path.Combine(data, "Sales_log.ldf"), ldf);
