@@ -196,12 +196,11 @@ namespace BulkBackup
 		/// </summary>
 		public static string DefaultProjectFile()
 		{
-			string DefProjFile = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-			DefProjFile = System.IO.Path.Combine(DefProjFile, "RENLABEX Bulk Backup");
-			if (!Directory.Exists(DefProjFile))
-				Directory.CreateDirectory(DefProjFile);
-			string ret = System.IO.Path.Combine(DefProjFile, "project.bb");
-			return(ret);
+			string folder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+			folder = System.IO.Path.Combine(folder, "RENLABEX Bulk Backup");
+			if (!Directory.Exists(folder))
+				Directory.CreateDirectory(folder);
+			return(System.IO.Path.Combine(folder, "project.bb"));
 		}
 
 		protected XmlSerializer xmlgen;

@@ -8,12 +8,12 @@ namespace BulkBackup
 		public static bool FolderBrowser(ref string path)
 		{
 			bool ret = false;
-			FolderBrowserDialog File = new FolderBrowserDialog();
-			File.Description = "Output Directory for Backup Files";
-			File.ShowNewFolderButton = false;
-			if (File.ShowDialog() == DialogResult.OK)
+			FolderBrowserDialog dialog = new FolderBrowserDialog();
+			dialog.Description = "Output Directory for Backup Files";
+			dialog.ShowNewFolderButton = false;
+			if (dialog.ShowDialog() == DialogResult.OK)
 			{
-				path = File.SelectedPath;
+				path = dialog.SelectedPath;
 				ret = true;
 			}
 			return (ret);

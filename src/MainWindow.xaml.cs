@@ -394,16 +394,15 @@ namespace BulkBackup
 	            else
 	            {
 					db.ShowConnectError();
-					StatusLine cur1 = new StatusLine(one.ServerName, "", "Connection Failed");
-					ReportProgress(cur1, true);
+					ReportProgress(new StatusLine(one.ServerName, "", "Connection Failed"), true);
 	                return;
 	            }
 	        }
 	        e.Cancel = true;
 	    }
-	    private bool DoBackup(OneDB db1, OneDatabase onedb, bool log)
+	    private bool DoBackup(OneDB server, OneDatabase onedb, bool log)
 	    {
-	        StatusLine cur = new StatusLine(db1.ServerName, onedb.Name + (log ? " Log" : ""), "Backup...");
+	        StatusLine cur = new StatusLine(server.ServerName, onedb.Name + (log ? " Log" : ""), "Backup...");
 	        ReportProgress(cur, true);
 	        bool ok = db.Backup(onedb, proj.data.OutputFolder, proj.data.DefaultExt, proj.data.IsOverwrite, log);
 	        cur.Status = (ok) ? "Done" : "Failed: " + db.lastEx.Message;

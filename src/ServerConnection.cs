@@ -151,14 +151,13 @@ namespace BulkBackup
             list.Clear();
             if (!IsConnected) return false;
 
-            var List = new System.Collections.ObjectModel.ObservableCollection<string>();
+            var names = new System.Collections.ObjectModel.ObservableCollection<string>();
 
-            if (!ListByQuery("sp_helpdb", ref List)) return false;
+            if (!ListByQuery("sp_helpdb", ref names)) return false;
 
-            foreach (var db in List)
+            foreach (var name in names)
             {
-                var onedb = new OneDatabase(db);
-                list.Add(onedb);
+                list.Add(new OneDatabase(name));
             }
 
             return true;
